@@ -234,7 +234,7 @@ namespace ALBELOR.Data
                     type = "varchar(" + strsize.ToString() + ")";
                     break;
                 case "bytes":
-                    type = "varbinary";
+                    type = "varbinary(max)";
                     break;
                 case "guid":
                     type = "uniqueidentifier";

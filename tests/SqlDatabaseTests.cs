@@ -58,6 +58,7 @@ public class SqlDatabaseTests
         unit.Fields[2].Precision = 10;
         unit.Fields[2].Scale = 2;
         Assert.Equal("decimal(10,2)", db.DbType(unit.Fields[2]));
+        Assert.Equal("varbinary(max)", db.DbType(new Field(unit, "Data", "bytes")));
         Assert.Throws<DatabaseException>(() => db.DbType(new Field(unit, "Photo", "blob")));
     }
 
