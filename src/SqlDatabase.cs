@@ -39,12 +39,12 @@ namespace ALBELOR.Data
         {
             // A null user selects Windows authentication; otherwise SQL login credentials are
             // added and pwd is used as given.
-            string pref = "Server=" + server + ";Database=" + database + ";Trusted_Connection=";
+            string dsn = "Server=" + server + ";Database=" + database + ";Trusted_Connection=";
             if (user == null)
-                pref += "True;";
+                dsn += "True;";
             else
-                pref += "False;UID=" + user + ";PWD=" + pwd;
-            return pref;
+                dsn += "False;UID=" + user + ";PWD=" + pwd;
+            return dsn;
         }
 
 
@@ -249,10 +249,10 @@ namespace ALBELOR.Data
         {
             string procname = SqlDatabase.InsertProcPrefix + unit.DbName;
             string fullprocname = SQLPrefixName(procname);
-            ArrayList strx = new ArrayList();
+            ArrayList statements = new ArrayList();
             // The existing insert procedure is dropped first because CREATE PROC fails when the
             // name is already taken.
-            strx.Add("IF EXISTS( SELECT * FROM sysobjects WHERE name = '" + procname + "' and type='P' ) DROP PROC " + fullprocname);
+            statements.Add("IF EXISTS( SELECT * FROM sysobjects WHERE name = '" + procname + "' and type='P' ) DROP PROC " + fullprocname);
             StringBuilder sql = new StringBuilder();
 
             sql.Append("CREATE PROC " + fullprocname + Environment.NewLine + Environment.NewLine);
@@ -263,8 +263,8 @@ namespace ALBELOR.Data
             sql.Append(")" + Environment.NewLine + "VALUES (" + Environment.NewLine);
             BuildProcParams(sql, unit, ProcModes.Value);
             sql.Append(")" + Environment.NewLine);
-            strx.Add(sql.ToString());
-            return strx;
+            statements.Add(sql.ToString());
+            return statements;
         }
 
         enum ProcModes {Param,Name,Value};
