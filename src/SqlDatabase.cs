@@ -229,9 +229,8 @@ namespace ALBELOR.Data
                     type = "text";
                     break;
                 case "string":
-                    int strsize = fld.Size;
                     // For example, a Size of 50 gives varchar(50).
-                    type = "varchar(" + strsize.ToString() + ")";
+                    type = "varchar(" + fld.Size.ToString() + ")";
                     break;
                 case "bytes":
                     type = "varbinary(max)";
@@ -247,7 +246,7 @@ namespace ALBELOR.Data
 
         public override IList CreateTableProcs(Unit unit)
         {
-            string procname = SqlDatabase.InsertProcPrefix + unit.DbName;
+            string procname = InsertProcPrefix + unit.DbName;
             string fullprocname = SQLPrefixName(procname);
             ArrayList statements = new ArrayList();
             // The existing insert procedure is dropped first because CREATE PROC fails when the
@@ -291,8 +290,7 @@ namespace ALBELOR.Data
                         switch (mode)
                         {
                             case ProcModes.Param:
-                                string dbtype = DbType(fld);
-                                str="\t@p" + i.ToString() + " " + dbtype;
+                                str="\t@p" + i.ToString() + " " + DbType(fld);
                                 break;
                             case ProcModes.Name:
                                 str ="\t"  + SQLName(fld);
